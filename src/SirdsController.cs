@@ -168,7 +168,7 @@ public sealed class SirdsController : Entity
             // Rounded to a byte before scaling, so each level is quantized twice; for example i =
             // 7 gives 234, then 117.
             byte value = (byte)MathF.Round((byte)MathF.Round(MathHelper.Lerp(minimum, maximum, i / (float)(levels - 1))) * retainedBrightness);
-            palette[i] = new Color(value, value, value, 255);
+            palette[i] = new Color(value, value, value, byte.MaxValue);
         }
         return palette;
     }
@@ -286,7 +286,7 @@ public sealed class SirdsController : Entity
         for (int i = 0; i < projectedDepthPixels.Length; i++)
         {
             byte value = (byte)Math.Clamp((int)MathF.Round(projectedDepthPixels[i] * 255f), 0, 255);
-            outputPixels[i] = new Color(value, value, value, 255);
+            outputPixels[i] = new Color(value, value, value, byte.MaxValue);
         }
     }
 
