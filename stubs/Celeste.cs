@@ -51,15 +51,21 @@ public class Level : Scene
         graphicsDevice.Clear(Color.Black);
         DrawScaled(GameplayBuffers.Level, 6);
 
-        Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone);
+        BeginPointSampled();
         foreach (Entity entity in Entities.Where(entity => (entity.Tag & TagsExt.SubHUD) != 0))
             entity.Render();
         Draw.SpriteBatch.End();
     }
 
+    /// <summary>
+    /// Every SpriteBatch of the frame samples by point, so the pixel art stays sharp when scaled.
+    /// </summary>
+    internal static void BeginPointSampled()
+        => Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone);
+
     private static void DrawScaled(RenderTarget2D source, float scale)
     {
-        Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone);
+        BeginPointSampled();
         Draw.SpriteBatch.Draw(source, Vector2.Zero, null, Color.White, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
         Draw.SpriteBatch.End();
     }
@@ -72,7 +78,7 @@ public class GameplayRenderer
     /// </summary>
     public void Render(Scene scene) => On.Celeste.GameplayRenderer.Run(this, scene, (self, level) =>
     {
-        Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone);
+        Level.BeginPointSampled();
         foreach (Entity entity in level.Entities.Where(entity => (entity.Tag & TagsExt.SubHUD) == 0))
             entity.Render();
         Draw.SpriteBatch.End();
