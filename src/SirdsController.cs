@@ -292,8 +292,8 @@ public sealed class SirdsController : Entity
 
     private void GenerateStereogram()
     {
-        const float representedDepth = 80f;
-        const float m4Mu = 0.36734694f;
+        const float eyeSeparation = 80f;
+        const float mu = 0.36734694f;
 
         for (int row = 0; row < SirdsOutputHeight; row++)
         {
@@ -311,7 +311,7 @@ public sealed class SirdsController : Entity
                 int right = left + separation;
                 // Constraints that would pass the row edge or that are hidden from one eye are
                 // skipped, so those pixels keep their own colour.
-                if (left < 0 || right >= SirdsOutputWidth || !ConstraintIsVisible(rowOffset, x, depth, m4Mu, representedDepth))
+                if (left < 0 || right >= SirdsOutputWidth || !ConstraintIsVisible(rowOffset, x, depth, mu, eyeSeparation))
                     continue;
 
                 // Follows the chain of links in same, which always point rightward, and inserts
@@ -351,18 +351,18 @@ public sealed class SirdsController : Entity
         }
     }
 
-    private bool ConstraintIsVisible(int row, int center, float depth, float mu, float eyeSeparation)
+    private bool ConstraintIsVisible(int rowOffset, int center, float depth, float mu, float eyeSeparation)
     {
         for (int widening = 1; ; widening++)
         {
             // The shade line rises with distance from center; once it reaches full depth 1 without
             // hitting any pixel, the point is visible to both eyes.
             float shade = depth + 2f * (2f - mu * depth) * widening / (mu * eyeSeparation);
-            int outside = center - widening;
-            int inside = center + widening;
-            float outsideDepth = outside >= 0 ? projectedDepthPixels[row + outside] : 0f;
-            float insideDepth = inside < SirdsOutputWidth ? projectedDepthPixels[row + inside] : 0f;
-            if (outsideDepth >= shade || insideDepth >= shade)
+            int left = center - widening;
+            int right = center + widening;
+            float leftDepth = left >= 0 ? projectedDepthPixels[rowOffset + left] : 0f;
+            float rightDepth = right < SirdsOutputWidth ? projectedDepthPixels[rowOffset + right] : 0f;
+            if (leftDepth >= shade || rightDepth >= shade)
                 return false;
             if (shade >= 1f)
                 return true;
