@@ -146,9 +146,9 @@ public sealed class SirdsController : Entity
     [Command("stereogram_view", "Set view: 1 original, 2 depth, 3 static SIRD, 4 dynamic SIRD")]
     private static void CommandView(int mode)
     {
-        // Values map straight onto ViewMode, which starts at 1, so anything outside 1 to 4 is
+        // Values map straight onto ViewMode, so anything outside Original to DynamicSirds is
         // rejected before the cast.
-        if (mode < 1 || mode > 4)
+        if (mode < (int)ViewMode.Original || mode > (int)ViewMode.DynamicSirds)
         {
             CommandLog("Usage: stereogram_view 1|2|3|4 (1 original, 2 depth, 3 static SIRD, 4 dynamic SIRD)");
             return;
