@@ -343,8 +343,7 @@ public sealed class SirdsController : Entity
             // coloured before it is copied.
             for (int x = SirdsOutputWidth - 1; x >= 0; x--)
             {
-                int pixel = rowOffset + x;
-                outputPixels[pixel] = same[x] == x
+                outputPixels[rowOffset + x] = same[x] == x
                     ? CarrierColor(x, row)
                     : outputPixels[rowOffset + same[x]];
             }
