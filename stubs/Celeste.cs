@@ -3,6 +3,7 @@
 // mod calls, plus what those calls need to do their work.
 using System;
 using System.Linq;
+using System.Reflection;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -24,8 +25,7 @@ public class Level : Scene
         foreach (EntityData data in map)
         {
             Type type = LoadedTypes.All().FirstOrDefault(candidate =>
-                    candidate.GetCustomAttributes(typeof(CustomEntityAttribute), false)
-                        .Any(attribute => ((CustomEntityAttribute)attribute).IDs.Contains(data.Name)))
+                    candidate.GetCustomAttribute<CustomEntityAttribute>(false)?.IDs.Contains(data.Name) == true)
                 ?? throw new InvalidOperationException($"No entity is registered as {data.Name}");
             Add((Entity)Activator.CreateInstance(type, data, Vector2.Zero)!);
         }
